@@ -137,8 +137,10 @@ public class CallbackTests(CallbackFactory factory) : IClassFixture<CallbackFact
     [Fact]
     public async Task DisabledAndFailingDashboards_DoNotStopTheOthers()
     {
-        var failing = CallbackLogLines("\"@l\":\"Warning\"", "\"DashboardName\":\"TestFailing\"", "\"StatusCode\":500");
-        var badId = CallbackLogLines("\"@l\":\"Error\"", "\"DashboardName\":\"TestBadId\"");
+        string[] failingLine = ["\"@l\":\"Warning\"", "\"DashboardName\":\"TestFailing\"", "\"StatusCode\":500"];
+        string[] badIdLine = ["\"@l\":\"Error\"", "\"DashboardName\":\"TestBadId\""];
+        var failing = CallbackLogLines(failingLine);
+        var badId = CallbackLogLines(badIdLine);
 
         var response = await Post(factory.CreateClient(), "/api/Notification", "500");
 
@@ -146,8 +148,8 @@ public class CallbackTests(CallbackFactory factory) : IClassFixture<CallbackFact
         Assert.Empty(SentTo(CallbackFactory.OffUrl, "500"));
         Assert.Single(SentTo(CallbackFactory.PlainUrl, "500"));
         Assert.Single(SentTo(CallbackFactory.LegacyUrl, "500"));
-        Assert.Equal(failing + 1, CallbackLogLines("\"@l\":\"Warning\"", "\"DashboardName\":\"TestFailing\"", "\"StatusCode\":500"));
-        Assert.Equal(badId + 1, CallbackLogLines("\"@l\":\"Error\"", "\"DashboardName\":\"TestBadId\""));
+        Assert.Equal(failing + 1, CallbackLogLines(failingLine));
+        Assert.Equal(badId + 1, CallbackLogLines(badIdLine));
     }
 
     [Fact]
