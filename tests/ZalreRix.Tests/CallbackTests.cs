@@ -67,6 +67,12 @@ public class CallbackTests(CallbackFactory factory) : IClassFixture<CallbackFact
     private JsonElement[] SentTo(string url, string msisdn) =>
         factory.Sent.Where(s => s.Url == url && s.Body.GetProperty("msisdn").GetString() == msisdn).Select(s => s.Body).ToArray();
 
+    private void AssertForwardedWithOwnServiceIds(string msisdn)
+    {
+        Assert.Equal(CallbackFactory.PlainId, Assert.Single(SentTo(CallbackFactory.PlainUrl, msisdn)).GetProperty("serviceId").GetString());
+        Assert.Equal(CallbackFactory.LegacyId, Assert.Single(SentTo(CallbackFactory.LegacyUrl, msisdn)).GetProperty("serviceId").GetString());
+    }
+
     private static List<string> CallbackLog()
     {
         var path = Path.Combine("logs", "callbacks", $"callback-{DateTime.Now:yyyyMMdd}.log");
@@ -84,8 +90,7 @@ public class CallbackTests(CallbackFactory factory) : IClassFixture<CallbackFact
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("""{"responseMessage":"successful","responseStatus":true,"responseCode":200}""", await response.Content.ReadAsStringAsync());
-        Assert.Equal(CallbackFactory.PlainId, Assert.Single(SentTo(CallbackFactory.PlainUrl, "100")).GetProperty("serviceId").GetString());
-        Assert.Equal(CallbackFactory.LegacyId, Assert.Single(SentTo(CallbackFactory.LegacyUrl, "100")).GetProperty("serviceId").GetString());
+        AssertForwardedWithOwnServiceIds("100");
     }
 
     [Fact]
@@ -95,8 +100,7 @@ public class CallbackTests(CallbackFactory factory) : IClassFixture<CallbackFact
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Empty(await response.Content.ReadAsStringAsync());
-        Assert.Equal(CallbackFactory.PlainId, Assert.Single(SentTo(CallbackFactory.PlainUrl, "200")).GetProperty("serviceId").GetString());
-        Assert.Equal(CallbackFactory.LegacyId, Assert.Single(SentTo(CallbackFactory.LegacyUrl, "200")).GetProperty("serviceId").GetString());
+        AssertForwardedWithOwnServiceIds("200");
     }
 
     [Fact]
